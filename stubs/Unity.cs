@@ -136,7 +136,8 @@ public class Material : Object {
 }
 
 public class MaterialPropertyBlock {
-    public void SetBuffer(int nameID, ComputeBuffer value) { }
+    public readonly Dictionary<int, ComputeBuffer> buffers = new Dictionary<int, ComputeBuffer>();
+    public void SetBuffer(int nameID, ComputeBuffer value) => buffers[nameID] = value;
 }
 
 public static class Shader {
@@ -241,6 +242,7 @@ public sealed class Draw {
     public Camera camera;
     public ComputeBuffer args;
     public int argsOffset;
+    public MaterialPropertyBlock properties;
     public ShadowCastingMode castShadows;
     /// the count in each of the four cascade passes; null when no shadow pass drew it
     public int[] cascades;
@@ -253,7 +255,7 @@ public static class Graphics {
     public static void DrawMeshInstancedIndirect(Mesh mesh, int submeshIndex, Material material, Bounds bounds,
         ComputeBuffer bufferWithArgs, int argsOffset, MaterialPropertyBlock properties, ShadowCastingMode castShadows,
         bool receiveShadows, int layer, Camera camera, LightProbeUsage lightProbeUsage) =>
-        Queued.Add(new Draw { mesh = mesh, camera = camera, args = bufferWithArgs, argsOffset = argsOffset, castShadows = castShadows });
+        Queued.Add(new Draw { mesh = mesh, camera = camera, args = bufferWithArgs, argsOffset = argsOffset, properties = properties, castShadows = castShadows });
 }
 
 public class Camera : Object {

@@ -18,14 +18,14 @@ public class JobTests {
 
     const string View = "radius 200\neye 0 230 -30\nlook 0 200 40\nsun 0 -1 1\n";
 
-    static (Scene scene, List<Draw> draws) Run(string lines) {
+    internal static (Scene scene, List<Draw> draws) Run(string lines) {
         var scene = new Scene();
         List<Draw> draws = null;
         foreach (var line in (View + lines).Split('\n')) draws = scene.Apply(line) ?? draws;
         return (scene, draws);
     }
 
-    static Draw Find(List<Draw> draws, string mesh, ShadowCastingMode shadows = ShadowCastingMode.On) =>
+    internal static Draw Find(List<Draw> draws, string mesh, ShadowCastingMode shadows = ShadowCastingMode.On) =>
         draws.SingleOrDefault(d => d.mesh.name == mesh && d.castShadows == shadows);
 
     [Fact]

@@ -303,12 +303,11 @@ namespace FenneLor
                     // and also farther than 70 or three times the height. The cone edge is widened
                     // by 2 * height / distance so tall objects at the edge stay.
                     if ((cvx * fwdx + cvy * fwdy + cvz * fwdz) * invDistance < cullDot - height * invDistance * 2f
-                        && distance > 30f && (distance > 70f || distance > height * 3f)
-                        || eyeInside) continue;
+                        && distance > 30f && (distance > 70f || distance > height * 3f)) continue;
 
-                    // Whether it lies beyond the planet.
+                    // Whether it lies beyond the planet; an eye inside the planet's sphere skips this test.
                     float along = -(cvx * eyex + cvy * eyey + cvz * eyez) * invDistance;
-                    if (along > 0f && reach >= along - distance)
+                    if (!eyeInside && along > 0f && reach >= along - distance)
                     {
                         // along is the distance along the ray to its closest approach to the
                         // centre, and chord is reach² minus the squared miss distance. If the ray

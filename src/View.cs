@@ -46,10 +46,9 @@ internal sealed class View {
         // (ground - radius)² = ground² - 2 ground radius + radius².
         var reach = _ground - radius;
         var reachSq = _ground * _ground - 2f * _ground * radius + radiusSq;
-        // an eye under the ground sees nothing
-        if (reachSq >= _eyeSq) return false;
+        // an eye under the ground skips this test
         var along = -(dx * _ex + dy * _ey + dz * _ez) / distance;
-        if (along > 0f && reach >= along - distance) {
+        if (reachSq < _eyeSq && along > 0f && reach >= along - distance) {
             var chord = reachSq - (_eyeSq - along * along);
             if (chord >= 0f && distance >= along - Mathf.Sqrt(chord)) return false;
         }

@@ -81,10 +81,13 @@ public class JobTests {
         var (_, draws) = Run("model object 2 2 1\ndistances object 60 200\nobject object 0 201 20\nlodmul 4\nframe\n");
         Assert.Equal(1, Find(draws, "object lod0").count);
         Assert.Null(Find(draws, "object lod1"));
-        // The vegetable culling radius of a sandbox is 10 less, so the eye is no longer inside it.
+        // The vegetable culling radius of a sandbox is 10 less, so its sphere no longer hides the object.
         (_, draws) = Run("eye 0 205 -30\nlook 0 201 40\nculling 6\nmodel vege 1 0 1\nobject vege 0 201 10\nframe\n");
         Assert.Null(Find(draws, "vege lod0"));
         (_, draws) = Run("eye 0 205 -30\nlook 0 201 40\nculling 6\nsandbox true\nmodel vege 1 0 1\nobject vege 0 201 10\nframe\n");
+        Assert.Equal(1, Find(draws, "vege lod0").count);
+        // An eye inside that sphere skips only the horizon test.
+        (_, draws) = Run("eye 0 203 -10\nlook 0 201 40\nculling 6\nmodel vege 1 0 1\nobject vege 0 201 10\nframe\n");
         Assert.Equal(1, Find(draws, "vege lod0").count);
     }
 
@@ -100,6 +103,8 @@ public class JobTests {
         Assert.Equal(2, belt.count);
         batch.Free();
         Assert.True(belt.args.released);
+        // An eye under the ground skips only the horizon test.
+        Assert.Equal(1, Find(Run("nosun\neye 0 180 0\nlook 0 200.2 15\nbelt 0 200.2 10  1 200.2 10\nframe\n").draws, "belt").count);
     }
 
     [Fact]

@@ -85,7 +85,7 @@ internal sealed partial class BeltTarget : ICullTarget {
     float[] _statePacked = new float[128];
     byte[] _cascade = new byte[128];
     readonly CascadeCounts _cascades = new CascadeCounts();
-    readonly int[] _bucket = new int[5];
+    readonly int[] _bucket = new int[Cascades.Count + 1];
     int _pending;
     int _total;
 
@@ -238,7 +238,7 @@ internal sealed partial class BeltTarget : ICullTarget {
         }
         var prefix = _cascades.Prefix;
         int sum = 0;
-        for (int c = 0; c <= 4; c++) {
+        for (int c = 0; c <= Cascades.Count; c++) {
             int n = bucket[c];
             bucket[c] = sum;
             sum += n;
@@ -287,7 +287,7 @@ internal sealed partial class BeltTarget : ICullTarget {
         if (draw == 0) return;
         // Clamp the cascade ranges to what was uploaded.
         var p = _cascades.Prefix;
-        for (int i = 0; i <= 4; i++) p[i] = Math.Min(p[i], draw);
+        for (int i = 0; i <= Cascades.Count; i++) p[i] = Math.Min(p[i], draw);
         _cascades.Upload();
         ShadowCounts.Add(_args, 4, _cascades);
     }

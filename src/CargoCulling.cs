@@ -66,7 +66,7 @@ internal sealed class CargoTarget : ICullTarget {
     readonly Batch _near = new Batch();
     readonly Batch _far = new Batch();
     readonly CascadeCounts _cascades = new CascadeCounts();
-    readonly int[] _bucket = new int[5];
+    readonly int[] _bucket = new int[Cascades.Count + 1];
     Cargo[] _pool;
     int _cursor, _chunks;
     View _view;
@@ -226,7 +226,7 @@ internal sealed class CargoTarget : ICullTarget {
         }
         var prefix = _cascades.Prefix;
         int sum = 0;
-        for (int c = 0; c <= 4; c++) {
+        for (int c = 0; c <= Cascades.Count; c++) {
             int n = bucket[c];
             bucket[c] = sum;
             sum += n;
@@ -251,7 +251,7 @@ internal sealed class CargoTarget : ICullTarget {
         if (_chunks == 0 || _near.Buffer == null) return;
         var p = _cascades.Prefix;
         // The ranges are clamped to the near count actually uploaded.
-        for (int i = 0; i <= 4; i++) p[i] = Math.Min(p[i], near);
+        for (int i = 0; i <= Cascades.Count; i++) p[i] = Math.Min(p[i], near);
         _cascades.Upload();
         ShadowCounts.Add(_near.Args, 4, _cascades);
     }

@@ -236,7 +236,7 @@ namespace FenneLor
         /// Indexed directly by cascade values, which must stay within 0 to 4. The array is shared,
         /// so Merge must run on one thread only.
         /// </summary>
-        static readonly int[] Bucket = new int[MaxLods + 1];
+        static readonly int[] Bucket = new int[Cascades.Count + 1];
 
         static readonly Action<int> RunChunk = i =>
         {
@@ -418,7 +418,7 @@ namespace FenneLor
                 // RenderBatch then draws this LOD with castShadow zeroed.
                 t.Shadowless[i] = counts.Prefix[3] == 0;
                 // Clamped to the uploaded count so no cascade range passes the buffer's data.
-                for (int c = 0; c <= 4; c++) counts.Prefix[c] = Math.Min(counts.Prefix[c], count);
+                for (int c = 0; c <= Cascades.Count; c++) counts.Prefix[c] = Math.Min(counts.Prefix[c], count);
                 counts.Upload();
                 // Byte offset of the instance-count word in each submesh's 5-uint indirect-args
                 // record: (argOffset + submesh * 5 + 1) * 4.
@@ -459,7 +459,7 @@ namespace FenneLor
 
             var counts = t.CascadeCounts[lod] ??= new CascadeCounts();
             int total = 0;
-            for (int i = 0; i <= 4; i++)
+            for (int i = 0; i <= Cascades.Count; i++)
             {
                 int count = bucket[i];
                 bucket[i] = total;

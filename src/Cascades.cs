@@ -6,11 +6,11 @@ namespace FenneLor;
 /// culling spheres of the four directional shadow cascades around the main camera. First
 /// finds the first cascade that a caster, or its shadow cast along the light, can reach
 internal readonly struct Cascades {
+    public const int Count = 4;
     /// <summary>
     /// None is one past the last cascade index, so it reads as "no cascade" and still sorts after
     /// every real one.
     /// </summary>
-    public const int Count = 4;
     public const int None = Count;
 
     /// whether the spheres unity left from the last pose can be used, and that pose
@@ -54,27 +54,27 @@ internal readonly struct Cascades {
         var split = QualitySettings.shadowCascade4Split;
         // The turn in radians is the arc a point sweeps per unit of distance when the view turns
         // by that angle.
-        var cap = turn * Mathf.Deg2Rad;
+        var turnRadians = turn * Mathf.Deg2Rad;
         // Widen scales the reported radii for the wider view. Fov 60 and turn 10 give tan 40° /
         // tan 30°, about 1.45, and the half angle stops at 89 so the tangent stays finite.
         if (_observed) {
             // the spheres unity reported, moved to the current pose and widened for the turn
             var widen = Mathf.Tan(Mathf.Min(fov * 0.5f + turn, 89) * Mathf.Deg2Rad)
              / Mathf.Tan(fov * 0.5f * Mathf.Deg2Rad);
-            (_c0x, _c0y, _c0z, _r0) = Observed(0, eye, forward, distance, slack, cap, widen);
-            (_c1x, _c1y, _c1z, _r1) = Observed(1, eye, forward, distance, slack, cap, widen);
-            (_c2x, _c2y, _c2z, _r2) = Observed(2, eye, forward, distance, slack, cap, widen);
-            (_c3x, _c3y, _c3z, _r3) = Observed(3, eye, forward, distance, slack, cap, widen);
+            (_c0x, _c0y, _c0z, _r0) = Observed(0, eye, forward, distance, slack, turnRadians, widen);
+            (_c1x, _c1y, _c1z, _r1) = Observed(1, eye, forward, distance, slack, turnRadians, widen);
+            (_c2x, _c2y, _c2z, _r2) = Observed(2, eye, forward, distance, slack, turnRadians, widen);
+            (_c3x, _c3y, _c3z, _r3) = Observed(3, eye, forward, distance, slack, turnRadians, widen);
         } else {
             // computed from each slice of the view frustum
             (_c0x, _c0y, _c0z, _r0) = Sphere(eye, forward, fov, aspect, near,
-             distance * split.x, slack, turn, cap);
+             distance * split.x, slack, turn, turnRadians);
             (_c1x, _c1y, _c1z, _r1) = Sphere(eye, forward, fov, aspect,
-             distance * split.x, distance * split.y, slack, turn, cap);
+             distance * split.x, distance * split.y, slack, turn, turnRadians);
             (_c2x, _c2y, _c2z, _r2) = Sphere(eye, forward, fov, aspect,
-             distance * split.y, distance * split.z, slack, turn, cap);
+             distance * split.y, distance * split.z, slack, turn, turnRadians);
             (_c3x, _c3y, _c3z, _r3) = Sphere(eye, forward, fov, aspect,
-             distance * split.z, distance, slack, turn, cap);
+             distance * split.z, distance, slack, turn, turnRadians);
         }
         _lx = light.x;
         _ly = light.y;
@@ -114,18 +114,18 @@ internal readonly struct Cascades {
     }
 
     private static (float, float, float, float) Observed(int k, Vector3 eye, Vector3 fwd,
-     float distance, float slack, float rad, float widen) {
+     float distance, float slack, float turnRadians, float widen) {
         var along = Along[k] * distance;
         var size = Radius[k] * distance * widen;
         // The margin adds 2 percent, half a unit, the slack, and the arc swept by the far edge in
         // the turn. Along 100, size 50 and a 10 degree turn add about 26.
-        size = size * 1.02f + 0.5f + slack + (along + size) * rad;
+        size = size * 1.02f + 0.5f + slack + (along + size) * turnRadians;
         var center = eye + fwd * along;
         return (center.x, center.y, center.z, size);
     }
 
     private static (float, float, float, float) Sphere(Vector3 eye, Vector3 fwd, float fov,
-     float aspect, float near, float far, float slack, float turn, float rad) {
+     float aspect, float near, float far, float slack, float turn, float turnRadians) {
         var (z, r) = SliceSphere(fov, aspect, near, far);
         // This is the same slice with the field of view opened by the turn on both sides, capped
         // at 170 so the tangent stays finite.
@@ -134,7 +134,7 @@ internal readonly struct Cascades {
         // One sphere covers both: half the gap between their centers plus the larger radius.
         var size = Mathf.Abs(z2 - z) * 0.5f + Mathf.Max(r, r2);
         // The computed spheres get a wider margin than the reported ones, 1.5 times plus 5 units.
-        size = size * 1.5f + 5 + slack + (center + size) * rad;
+        size = size * 1.5f + 5 + slack + (center + size) * turnRadians;
         var pos = eye + fwd * center;
         return (pos.x, pos.y, pos.z, size);
     }
@@ -161,15 +161,15 @@ internal readonly struct Cascades {
     public int First(float x, float y, float z, float height, float radius) {
         if (!Valid) return 0;
         // lift the point by half the height along its radial direction
-        var mirror = height * 0.5f;
+        var halfHeight = height * 0.5f;
         // The origin is the center of the ground sphere. A caster with no height keeps its point.
-        var reach = mirror > 0 ? mirror / Mathf.Sqrt(x * x + y * y + z * z) : 0;
+        var lift = halfHeight > 0 ? halfHeight / Mathf.Sqrt(x * x + y * y + z * z) : 0;
         // Hull is lifted by the full height, to the caster's top, and is used only for the shadow
         // length.
-        var hullX = x + x * reach + x * reach;
-        var hullY = y + y * reach + y * reach;
-        var hullZ = z + z * reach + z * reach;
-        (x, y, z) = (x + x * reach, y + y * reach, z + z * reach);
+        var hullX = x + x * lift + x * lift;
+        var hullY = y + y * lift + y * lift;
+        var hullZ = z + z * lift + z * lift;
+        (x, y, z) = (x + x * lift, y + y * lift, z + z * lift);
         // a caster above the ground and facing away from the light casts a segment along it,
         // capped at 300
         var above = hullX * _lx + hullY * _ly + hullZ * _lz;
@@ -180,12 +180,12 @@ internal readonly struct Cascades {
         if (above < 0 && clearance > 0) length = Mathf.Min(clearance / -above, 300f);
         // The test point sits at mid height, so half the height is added to cover the whole
         // column.
-        var r2 = radius + mirror;
+        var reachRadius = radius + halfHeight;
         // Cascades are tested nearest first, so the lowest index reached wins.
-        if (Reaches(_c0x, _c0y, _c0z, _r0 + r2, x, y, z, length)) return 0;
-        if (Reaches(_c1x, _c1y, _c1z, _r1 + r2, x, y, z, length)) return 1;
-        if (Reaches(_c2x, _c2y, _c2z, _r2 + r2, x, y, z, length)) return 2;
-        if (Reaches(_c3x, _c3y, _c3z, _r3 + r2, x, y, z, length)) return 3;
+        if (Reaches(_c0x, _c0y, _c0z, _r0 + reachRadius, x, y, z, length)) return 0;
+        if (Reaches(_c1x, _c1y, _c1z, _r1 + reachRadius, x, y, z, length)) return 1;
+        if (Reaches(_c2x, _c2y, _c2z, _r2 + reachRadius, x, y, z, length)) return 2;
+        if (Reaches(_c3x, _c3y, _c3z, _r3 + reachRadius, x, y, z, length)) return 3;
         return None;
     }
 

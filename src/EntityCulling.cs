@@ -279,7 +279,7 @@ namespace FenneLor
             var g3 = lodCount > 3 ? t.Cascade[3] : g0;
             bool shadows = t.Shadows;
             var cascades = _cascades;
-            float halfHeight = t.Height, footprint = t.Radius;
+            float casterHeight = t.Height, footprint = t.Radius;
 
             fixed (GPUOBJECT* pool = r.instPool)
             {
@@ -325,7 +325,7 @@ namespace FenneLor
                 // (6400 < 10000) takes LOD 0.
                 if (sqrMag >= lod0 && sqrMag >= lod1 && sqrMag >= lod2 && sqrMag >= lod3) continue;
 
-                byte cascade = shadows ? (byte)cascades.First(ox, oy, oz, halfHeight, footprint) : (byte)0;
+                byte cascade = shadows ? (byte)cascades.First(ox, oy, oz, casterHeight, footprint) : (byte)0;
                 if (sqrMag < lod0)
                 {
                     g0[c0] = cascade;

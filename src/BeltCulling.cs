@@ -222,10 +222,6 @@ internal sealed partial class BeltTarget : ICullTarget {
 
     unsafe void Pack() {
         var width = _width;
-        var src = _anchorStaging;
-        var dst = _anchorPacked;
-        var srcState = _stateStaging;
-        var dstState = _statePacked;
         var bucket = _bucket;
         // Stable packing by cascade: a node's whole run of anchors moves
         // together.
@@ -244,18 +240,18 @@ internal sealed partial class BeltTarget : ICullTarget {
             sum += n;
             prefix[c] = sum;
         }
-        fixed (BeltAnchor* src2 = src, dst2 = dst)
-        fixed (float* s1 = srcState, d1 = dstState)
-        fixed (byte* c2 = _cascade) {
+        fixed (BeltAnchor* src = _anchorStaging, dst = _anchorPacked)
+        fixed (float* srcState = _stateStaging, dstState = _statePacked)
+        fixed (byte* cascade = _cascade) {
             for (int k = 0; k < _chunks; k++) {
                 int end = k * ChunkSize + _counts[k];
                 for (int i = k * ChunkSize; i < end; i++) {
                     // The post-increment keeps chunk order within each cascade.
-                    int j = bucket[c2[i]]++;
-                    var s = src2 + i * width;
-                    var d = dst2 + j * width;
-                    var ss = s1 + i * width;
-                    var ds = d1 + j * width;
+                    int j = bucket[cascade[i]]++;
+                    var s = src + i * width;
+                    var d = dst + j * width;
+                    var ss = srcState + i * width;
+                    var ds = dstState + j * width;
                     for (int t = 0; t < width; t++) {
                         d[t] = s[t];
                         ds[t] = ss[t];
